@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Data.Entity;
 using System.IO;
 using System.Linq;
-using System.Web.Helpers;
 
 namespace RalreRa.Server.Managers
 {

@@ -4,7 +4,6 @@ using RalreRa.Core.Enums;
 using RalreRa.Core.i18n;
 using RalreRa.Core.Models;
 using RalreRa.Core.Models.Binding;
-using RalreRa.Core.Models.Mobile;
 using RalreRa.Server.Db;
 using RalreRa.Server.Managers;
 using Lorviren.Server.Network;

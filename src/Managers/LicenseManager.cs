@@ -4,8 +4,6 @@ using System.Linq;
 using System.Net;
 using RalreRa.Server.Db;
 using RalreRa.Core.Models;
-using RalreRa.Core.Exceptions;
-using Lorviren.Common.Extensions;
 using RalreRa.Core.Enums;
 
 namespace RalreRa.Server.Managers

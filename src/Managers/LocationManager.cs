@@ -1,4 +1,3 @@
-using RalreRa.Core.Exceptions;
 using RalreRa.Core.Models;
 using RalreRa.Server.Db;
 using System.Linq;
