@@ -200,6 +200,18 @@ namespace MySql.Data.Entity
 
         private Rel Relational(DbExpression e)
         {
+            var rel = Node(e);
+            // Columns are positional: the names are those of the node's own type.
+            var paths = Flatten(ElementType(e));
+            if (paths.Count == rel.Paths.Count)
+            {
+                rel.Paths = paths;
+            }
+            return rel;
+        }
+
+        private Rel Node(DbExpression e)
+        {
             switch (e.ExpressionKind)
             {
                 case DbExpressionKind.Scan:
