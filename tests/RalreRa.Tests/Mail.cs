@@ -25,7 +25,7 @@ namespace RalreRa.Tests
         /// </summary>
         public static string Part(string message, string contentType)
         {
-            var match = Regex.Match(message, "Content-Type: " + Regex.Escape(contentType) + "[^\\n]*\\n(?:[^\\n]+\\n)*?\\r?\\n(?<body>[\\s\\S]*?)\\r?\\n(--|$)");
+            var match = Regex.Match(message, "Content-Type: " + Regex.Escape(contentType) + "[^\\n]*\\n(?:[^\\n]+\\n)*?\\r?\\n(?<body>[\\s\\S]*?)\\r?\\n(--|$)", RegexOptions.IgnoreCase);
             var body = match.Groups["body"].Value;
             if (Regex.IsMatch(message, "Content-Type: " + Regex.Escape(contentType) + "[\\s\\S]*?Content-Transfer-Encoding: base64", RegexOptions.IgnoreCase))
             {
