@@ -9,24 +9,11 @@ using Xunit;
 namespace RalreRa.Tests
 {
     /// <summary>
-    /// The tests share one database, emptied once per run; each test makes its own rows.
+    /// The tests share one database, emptied when the run starts; each test makes its own rows.
     /// </summary>
     public static class TestDb
     {
-        private static bool reset;
         private static int counter;
-
-        public static void Reset()
-        {
-            lock (typeof(TestDb))
-            {
-                if (!reset)
-                {
-                    System.Data.Entity.Database.Delete("name=LorvirenDb");
-                    reset = true;
-                }
-            }
-        }
 
         public static string Unique(string name)
         {
@@ -35,7 +22,6 @@ namespace RalreRa.Tests
 
         public static User AddUser(string displayName, int companyId = 0, string language = "en-US")
         {
-            Reset();
             using (var db = new LorvirenDb())
             {
                 var user = new User { Username = Unique(displayName.ToLowerInvariant().Replace(" ", "")) + "@example.com", DisplayName = displayName, CompanyId = companyId, Language = language };

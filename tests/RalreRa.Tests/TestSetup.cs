@@ -11,15 +11,17 @@ namespace System.Runtime.CompilerServices
 
 namespace RalreRa.Tests
 {
-    internal static class HostConfig
+    internal static class TestSetup
     {
         /// <summary>
-        /// Outside an ASP.NET host, Mono's System.Web swaps the configuration for an empty web
-        /// one when it starts; the tests keep reading src/Web.config as their own config.
+        /// Empties the database. Outside an ASP.NET host, Mono's System.Web swaps the
+        /// configuration for an empty web one when it starts; the tests keep reading
+        /// src/Web.config as their own config.
         /// </summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void KeepApplicationConfig()
+        internal static void Start()
         {
+            System.Data.Entity.Database.Delete("name=LorvirenDb");
             var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
             var original = system.GetValue(null);
             System.Web.HttpUtility.UrlEncode("a@b");
