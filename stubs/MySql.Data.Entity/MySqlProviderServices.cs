@@ -19,7 +19,6 @@ namespace MySql.Data.Entity
         {
             var generator = new SqlGenerator(false);
             var command = new MySqlCommand(generator.Generate(commandTree));
-            System.IO.File.AppendAllText("/tmp/sql.log", command.CommandText + "\n----\n");
             foreach (var parameter in commandTree.Parameters)
             {
                 command.Parameters.Add(new MySqlParameter { ParameterName = parameter.Key, DbType = ToDbType(parameter.Value) });
