@@ -72,9 +72,18 @@ namespace RalreRa.Tests
             ContactManager.CreateContact(me.Id, NewContact("Outsider", outsider.Username));
             ContactManager.CreateContact(me.Id, NewContact("Myself", me.Username));
 
-            var buddies = BuddyManager.GetBuddies(me.Id).Select(u => u.Id).ToList();
-            Assert.Equal(new[] { colleague.Id, outsider.Id }.OrderBy(i => i), buddies.OrderBy(i => i));
-            Assert.Equal("Colleague", BuddyManager.GetBuddy(colleague.Id).DisplayName);
+            Device device;
+            using (var db = new LorvirenDb())
+            {
+                device = db.Devices.Add(new Device { UserId = colleague.Id, NotificationToken = "t" });
+                db.SaveChanges();
+            }
+            LocationManager.TrackLocation(new Location { DeviceId = device.Id, Latitude = 1.5m, Longitude = 2.5m });
+
+            var buddies = BuddyManager.GetBuddies(me.Id);
+            Assert.Equal(new[] { colleague.Id, outsider.Id }.OrderBy(i => i), buddies.Select(u => u.Id).OrderBy(i => i));
+            Assert.Equal(1.5m, buddies.Single(u => u.Id == colleague.Id).Devices.Single().Location.Latitude);
+            Assert.Equal(2.5m, BuddyManager.GetBuddy(colleague.Id).Devices.Single().Location.Longitude);
 
             using (var db = new LorvirenDb())
             {
