@@ -34,5 +34,5 @@ EOF
 nohup fastcgi-mono-server4 /applications=/:"$root" /socket=tcp:127.0.0.1:$((port + 1000)) >"$run/mono.log" 2>&1 &
 echo $! >"$run/mono.pid"
 sleep 1
-nginx -c "$run/nginx.conf"
+nginx -c "$run/nginx.conf" >/dev/null
 echo "Serving $root on http://127.0.0.1:$port/"
