@@ -31,10 +31,6 @@ namespace RalreRa.Server.Managers
             }
             using (var db = new LorvirenDb())
             {
-                if (db.Users.Any(u => u.Username == model.Username))
-                {
-                    throw new InvalidOperationException("The username is already taken.");
-                }
                 var company = CompanyManager.GetCompanyByDomain(Lorviren.Server.Network.Email.GetDomain(model.Username));
                 var user = new User
                 {

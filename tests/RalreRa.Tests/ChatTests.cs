@@ -97,8 +97,9 @@ namespace RalreRa.Tests
 
             var token = InternalChatFileManager.GenerateToken(file.Id, DateTime.UtcNow);
             Assert.Equal(file.Id, InternalChatFileManager.ParseFileToken(token).Id);
-            var tampered = (token[3] == 'A' ? 'B' : 'A') + "";
-            Assert.ThrowsAny<Exception>(() => InternalChatFileManager.ParseFileToken(token.Substring(0, 3) + tampered + token.Substring(4)));
+            // A changed character in the first cipher block garbles the whole "id|ticks" text.
+            var tampered = token.Substring(0, 30) + (token[30] == 'A' ? 'B' : 'A') + token.Substring(31);
+            Assert.ThrowsAny<Exception>(() => InternalChatFileManager.ParseFileToken(tampered));
 
             InternalChatFileManager.DeleteInternalChatFile(file.Id);
             Assert.False(File.Exists(path));
