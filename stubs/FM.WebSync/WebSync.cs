@@ -1,7 +1,6 @@
 // Stand-in for FM.WebSync, which no registry serves: an in-process real-time server. Clients
 // connect, bind records and subscribe to channels; a publication reaches the subscribers of its
 // channel.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -35,7 +34,6 @@ namespace FM.WebSync.Server
 {
     public class ClientReference
     {
-        public Guid Id { get; } = Guid.NewGuid();
         public List<Subscription> Subscriptions { get; } = new List<Subscription>();
         public List<Record> BoundRecords { get; } = new List<Record>();
 

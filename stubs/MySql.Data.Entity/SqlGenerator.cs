@@ -645,19 +645,6 @@ namespace MySql.Data.Entity
                 case "Floor": return "FLOOR(" + args[0] + ")";
                 case "Round": return "ROUND(" + string.Join(", ", args) + ")";
                 case "Power": return "POW(" + args[0] + ", " + args[1] + ")";
-                case "Count":
-                case "BigCount":
-                case "Sum":
-                case "Min":
-                case "Max":
-                case "Avg":
-                    // An aggregate over a collection: a subquery.
-                    {
-                        var rel = Relational(e.Arguments[0]);
-                        rel.Order = null;
-                        var name = e.Function.Name == "BigCount" ? "COUNT" : e.Function.Name.ToUpperInvariant();
-                        return "(SELECT " + name + "(x.c0) FROM (" + rel.Sql(false) + ") AS x)";
-                    }
                 default:
                     throw new NotSupportedException("Function Edm." + e.Function.Name);
             }
