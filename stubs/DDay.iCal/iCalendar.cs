@@ -2,7 +2,6 @@
 // use, written out as RFC 5545 text.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace DDay.iCal
 {

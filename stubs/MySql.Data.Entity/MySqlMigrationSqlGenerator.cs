@@ -3,7 +3,6 @@
 // becomes `Users`), except in foreign-key operations, whose names are taken as given.
 using System;
 using System.Collections.Generic;
-using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Migrations.Model;
 using System.Data.Entity.Migrations.Sql;

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using RalreRa.Core.Models;
 using RalreRa.Server.Db;
 using Xunit;
