@@ -55,7 +55,7 @@ namespace RalreRa.Server.Managers
         public static void StoreUserPrincipal(System.Security.Principal.GenericPrincipal userPrincipal, HttpContext context)
         {
 
-            StoreUserPrincipal(userPrincipal, new HttpContextWrapper(context));
+            StoreUserPrincipal(userPrincipal, context == null ? null : new HttpContextWrapper(context));
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace RalreRa.Server.Managers
         public static Core.Web.MWIdentity GetCurrentIdentity(HttpContext httpContext)
         {
 
-            return GetCurrentIdentity(new HttpContextWrapper(httpContext));
+            return GetCurrentIdentity(httpContext == null ? null : new HttpContextWrapper(httpContext));
         }
 
         public static Core.Web.MWIdentity GetCurrentIdentity(HttpContextBase httpContextBase)
@@ -255,15 +255,17 @@ namespace RalreRa.Server.Managers
             }
             catch { }
 
-            //There is a ticket - attempt to turn it back into an identity
-            if (ticket != null)
+            //There is a ticket that has not expired - attempt to turn it back into an identity.
+            // SetAuthTicket writes UTC times: .NET reads them back as local time, Mono as written.
+            if (ticket != null && (ticket.Expiration.Kind == DateTimeKind.Local ? ticket.Expiration.ToUniversalTime() : ticket.Expiration) > DateTime.UtcNow)
             {
                 try
                 {
                     // Malformed JSON, or JSON that yields null, ends in the catch below and
                     // returns null.
                     MWIdentity identity = JsonConvert.DeserializeObject<MWIdentity>(ticket.UserData);
-                    // Any ticket that decrypts counts as authenticated, whatever flag was stored.
+                    // Any unexpired ticket that decrypts counts as authenticated, whatever flag was
+                    // stored.
                     identity.IsAuthenticated = true;
 
                     return identity;
@@ -316,7 +318,7 @@ namespace RalreRa.Server.Managers
         public static void ProcessAuthenticationCookie(HttpCookie authCookie, HttpContext context)
         {
 
-            ProcessAuthenticationCookie(authCookie, new HttpContextWrapper(context));
+            ProcessAuthenticationCookie(authCookie, context == null ? null : new HttpContextWrapper(context));
         }
 
         /// <summary>

@@ -94,8 +94,8 @@ Also, you can use it right in your browser - open Chrome or Firefox, and browse 
                     {
                         //send crafted letter to existing user telling them a user has added them as a buddy
                         var emailBody = ExistingUserBodyTemplate
-                            .Replace("{InvitedBy}", currentUser.DisplayName)
-                            .Replace("{Invited}", user.DisplayName);
+                            .Replace("{InvitedBy}", HttpUtility.HtmlEncode(currentUser.DisplayName))
+                            .Replace("{Invited}", HttpUtility.HtmlEncode(user.DisplayName));
                         var email = new Lorviren.Server.Network.Email(@"You've been added as a Buddy", emailBody);
                         email.Send(user.Username);
                     }

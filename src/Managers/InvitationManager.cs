@@ -178,7 +178,7 @@ namespace RalreRa.Server.Managers
                         var info = TimeZoneInfo.FindSystemTimeZoneById(tz);
                         local = TimeZoneInfo.ConvertTime(local, info);
                         //Tue, 24 Apr 2012 11:23:10 +5:30
-                        res.Add("StartTime", local.ToString("ddd, dd MMM yyyy HH':'mm':'ss zzz ") + (info.IsDaylightSavingTime(local) ? info.DaylightName : info.StandardName));
+                        res.Add("StartTime", new DateTimeOffset(local, info.GetUtcOffset(local)).ToString("ddd, dd MMM yyyy HH':'mm':'ss zzz ") + (info.IsDaylightSavingTime(local) ? info.DaylightName : info.StandardName));
                     }
                 }
                 catch (Exception ex)
@@ -216,7 +216,7 @@ namespace RalreRa.Server.Managers
             var bodyKey = invitedUser.Temporary ? ScheduledEMailBodyTempUser : ScheduledEMailBodyExistingUser;
             var subjectKey = invitedUser.Temporary ? ScheduledEMailSubjectTempUser : ScheduledEMailSubjectExistingUser;
 
-            var body = i18n.TranslatedString(bodyKey, subs);
+            var body = i18n.TranslatedString(bodyKey, subs.ToDictionary(s => s.Key, s => HttpUtility.HtmlEncode(s.Value)));
             var subject = i18n.TranslatedString(subjectKey, subs);
 
             var email = new Lorviren.Server.Network.Email(subject, body)
@@ -276,7 +276,7 @@ namespace RalreRa.Server.Managers
                 var bodyKey = invitedUser.Temporary ? ActiveEmailBodyTempUser : ActiveEmailBodyExistingUser;
                 var subjectKey = invitedUser.Temporary ? ActiveEmailSubjectTempUser : ActiveEmailSubjectExistingUser;
 
-                var body = i18n.TranslatedString(bodyKey, subs);
+                var body = i18n.TranslatedString(bodyKey, subs.ToDictionary(s => s.Key, s => HttpUtility.HtmlEncode(s.Value)));
                 var subject = i18n.TranslatedString(subjectKey, subs);
 
                 var email = new Lorviren.Server.Network.Email(subject, body);

@@ -34,10 +34,10 @@ namespace RalreRa.Server.Managers
                 }
                 // The first save assigns the new row's Id, which the device link below needs.
                 db.SaveChanges();
-                // Throws if the device id does not exist, after the location has already been
-                // saved.
+                // A device id that does not exist leaves the saved location unlinked.
                 var device = db.Devices.Find(location.DeviceId);
-                device.LocationId = location.Id;
+                if (device != null)
+                    device.LocationId = location.Id;
                 db.SaveChanges();
             }
             finally

@@ -86,9 +86,12 @@ namespace RalreRa.Server.Managers
             ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object args) {
                 try {
                     string network = string.Empty;
-                    // Unlike InternalChatNotification, devices flagged IsDeleted are not skipped
-                    // here.
                     foreach (Device device in UserManager.GetUserDevices(to)){
+                        if (device.IsDeleted)
+                        {
+                            continue;
+                        }
+
                         network = device.NotificationNetwork;
 
                         if(String.IsNullOrWhiteSpace(network)){
@@ -115,7 +118,7 @@ namespace RalreRa.Server.Managers
                                     .WithCustomItem("SessionName", sessionName)
                                     .WithCustomItem("Type", "invitation"));
 
-                        }else{
+                        }else if(!IsNoneToken(network)){
                             // The GCM payload is the JSON of this object, and
                             // DeviceSubscriptionChanged and DeviceSubscriptionExpired read
                             // ToUserId back from that JSON, so the property name must stay the
@@ -197,7 +200,7 @@ namespace RalreRa.Server.Managers
                                     .WithCustomItem("DetailId", userNotification.NotificationDetailId())
                                     .WithCustomItem("InternalChatId", userNotification.InternalChat.Id)
                                     .WithCustomItem("Type", userNotification.NotificationType));
-                        }else{
+                        }else if(!IsNoneToken(network)){
                             // These assignments change the caller's notification object, and they
                             // run once for every Android device.
                             userNotification.To = to;

@@ -201,7 +201,7 @@ namespace RalreRa.Server.Managers
                         iterations++;
                     }
                 }
-                if (!string.IsNullOrEmpty(random))
+                if (iterations < 100)
                 {
                     return random;
                 }

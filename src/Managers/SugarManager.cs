@@ -53,9 +53,8 @@ namespace RalreRa.Server.Managers
         {
             var allmessages = ChatManager.GetChatMessages(request.ChatId);
             // Messages with no User came from the visitor and are labelled with the request's
-            // name. Messages are joined with no separator, so line breaks come only from the
-            // converted text.
-            var notes = string.Join("", allmessages.Select(m => (m.User == null ? request.Name : m.User.Username) + " : " + m.Text.BrToNewlines()));
+            // name. Messages are joined with a line break.
+            var notes = string.Join("\n", allmessages.Select(m => (m.User == null ? request.Name : m.User.Username) + " : " + m.Text.BrToNewlines()));
             return notes;
         }
 

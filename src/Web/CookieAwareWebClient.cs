@@ -39,6 +39,7 @@ namespace RalreRa.Server.Web
         protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result)
         {
             var response = base.GetWebResponse(request, result);
+            ResponseUri = response.ResponseUri;
             ReadCookies(response);
             return response;
         }

@@ -110,14 +110,14 @@ namespace RalreRa.Tests
         [Fact]
         public void InvitesByEmail()
         {
-            var me = TestDb.AddUser("Dr Me");
+            var me = TestDb.AddUser("Dr <b>Me</b>");
             var member = TestDb.AddUser("Member");
             var fresh = TestDb.Unique("new") + "@example.com";
             InternalChatInvitationManager.CreateInternalChatInvitation(me.Id, new InternalChatInvitationModel { Email = fresh, DisplayName = "Newcomer" });
             InternalChatInvitationManager.CreateInternalChatInvitation(me.Id, new InternalChatInvitationModel { Email = member.Username, DisplayName = "Member" });
 
             Assert.Contains("Subject: HIPAA-compliant secure texting and telemedicine app", Assert.Single(Mail.To(fresh)));
-            Assert.Contains("Dr Me has added you as a buddy", Assert.Single(Mail.To(member.Username)));
+            Assert.Contains("Dr &lt;b&gt;Me&lt;/b&gt; has added you as a buddy", Assert.Single(Mail.To(member.Username)));
             Assert.True(UserManager.GetUsersThatArePersonalContacts(me.Id).Single(u => u.Username == fresh).Temporary);
             Assert.Equal("Newcomer", ContactManager.FindContact(me.Id, fresh).DisplayName);
             Assert.Throws<InvalidOperationException>(() => InternalChatInvitationManager.CreateInternalChatInvitation(me.Id, new InternalChatInvitationModel { Email = "bad address" }));

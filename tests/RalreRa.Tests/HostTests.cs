@@ -73,11 +73,14 @@ namespace RalreRa.Tests
         }
 
         [Fact]
-        public void NoOrGarbledCookieRunsAsGuest()
+        public void NoGarbledOrExpiredCookieRunsAsGuest()
         {
             Assert.Equal("0||False|en-US|0||0", new WebClient().DownloadString(Host.Url + "?do=listener"));
             var client = new CookieAwareWebClient();
             client.CookieContainer.Add(new Cookie(".LORVIREN", "garbled", "/", "127.0.0.1"));
+            Assert.Equal("0||False|en-US|0||0", client.DownloadString(Host.Url + "?do=listener"));
+            client = new CookieAwareWebClient();
+            client.DownloadString(Host.Url + "?do=stale&user=" + TestDb.AddUser("Stale").Id);
             Assert.Equal("0||False|en-US|0||0", client.DownloadString(Host.Url + "?do=listener"));
         }
 
@@ -94,6 +97,9 @@ namespace RalreRa.Tests
         {
             var identity = AuthenticationManager.GetMWIdentity(new User { Id = 5, Username = "ann@example.com", DisplayName = "Ann", CompanyId = 2, IsAdmin = true, Language = "pt-BR" }, true);
             Assert.Equal("5 2 True ann@example.com Ann pt-BR True", string.Join(" ", identity.UserID, identity.CompanyID, identity.IsAdmin, identity.Name, identity.DisplayName, identity.CultureName, identity.IsAuthenticated));
+            // Without an HttpContext the principal is kept on the thread.
+            AuthenticationManager.StoreUserPrincipal(new System.Security.Principal.GenericPrincipal(identity, new string[0]), (System.Web.HttpContext)null);
+            Assert.Equal(5, AuthenticationManager.GetCurrentIdentity((System.Web.HttpContext)null).UserID);
             Assert.Equal("The user is not valid.", Assert.Throws<Exception>(() => AuthenticationManager.GetMWIdentity(new User(), true)).Message);
         }
     }

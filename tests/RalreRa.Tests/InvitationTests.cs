@@ -16,8 +16,16 @@ namespace RalreRa.Tests
             var session = SessionManager.CreateSessionForUser(owner.Id, start);
             var first = TestDb.Unique("ana") + "@example.com";
             var second = TestDb.Unique("bo") + "@example.com";
+            var abroad = TestDb.AddUser("Abroad");
             InvitationManager.Invite(owner.Id, session.Id, first, "Ana");
             InvitationManager.Invite(owner.Id, session.Id, " " + second + " ", null);
+            using (var db = new LorvirenDb())
+            {
+                db.Users.Find(abroad.Id).PreferredTimezone = "Asia/Kolkata";
+                db.SaveChanges();
+            }
+            InvitationManager.Invite(owner.Id, session.Id, abroad.Username, null);
+            Assert.Contains(start.ToUniversalTime().AddHours(5.5).ToString("dd MMM yyyy HH':'mm':'ss") + " +05:30", Mail.To(abroad.Username)[0]);
 
             foreach (var address in new[] { first, second })
             {
@@ -42,7 +50,7 @@ namespace RalreRa.Tests
         [Fact]
         public void ActiveInviteSendsCodeAndAddsOneContact()
         {
-            var owner = TestDb.AddUser("Owner");
+            var owner = TestDb.AddUser("Owner & Co");
             var member = TestDb.AddUser("Member");
             var session = SessionManager.CreateSessionForUser(owner.Id);
             var guest = TestDb.Unique("guest") + "@example.com";
@@ -51,7 +59,8 @@ namespace RalreRa.Tests
             InvitationManager.Invite(owner.Id, session.Id, member.Username, "Member");
 
             var mail = Mail.To(guest)[0];
-            Assert.Contains("Owner invites you to a session", mail);
+            Assert.Contains("Subject: Owner & Co invites you to a session", mail);
+            Assert.Contains("Owner &amp; Co invites you to join session", mail);
             Assert.Contains("join session " + session.SessionCode + " now", mail);
             var code = System.Text.RegularExpressions.Regex.Match(mail, "code=([A-Za-z0-9_-]+)").Groups[1].Value;
             using (var db = new LorvirenDb())

@@ -53,6 +53,10 @@ namespace RalreRa.Tests
             var other = TestDb.AddUser("Cy");
             var android = "gcm-" + Guid.NewGuid();
             var apple = AppleToken();
+            var gone = "gcm-" + Guid.NewGuid();
+            var none = "none-" + Guid.NewGuid();
+            AddDevice(to, gone, NotificationManager.NETWORKGOOGLE, true);
+            AddDevice(to, none, NotificationManager.NETWORKNONE);
             AddDevice(to, android);
             AddDevice(to, apple);
             var chat = InternalChatManager.CreateInternalChat(new InternalChat { User1 = from.Id, User2 = to.Id });
@@ -71,13 +75,12 @@ namespace RalreRa.Tests
             WaitFor(() => Pushed(android).Length == 1 && Pushed(apple).Length == 1);
             Assert.Contains("\"alert\":\"Ann has invited Bob to Collage Session Rounds\"", Pushed(apple)[0]);
             Assert.Contains("\"ToUserId\":\"" + to.Id + "\"", Pushed(android)[0]);
+            Assert.Empty(Pushed(gone).Concat(Pushed(none)));
 
-            var gone = "gcm-" + Guid.NewGuid();
-            AddDevice(to, gone, NotificationManager.NETWORKGOOGLE, true);
             NotificationManager.Instance.InternalChatNotification(from, to, notice);
             WaitFor(() => Pushed(apple).Length == 2 && Pushed(android).Length == 2);
             Assert.Contains("\"alert\":\"Ann sent you the file scan.pdf\"", Pushed(apple)[1]);
-            Assert.Empty(Pushed(gone));
+            Assert.Empty(Pushed(gone).Concat(Pushed(none)));
 
             var renewed = "gcm-" + Guid.NewGuid();
             var shared = AddDevice(other, android);

@@ -50,7 +50,7 @@ namespace RalreRa.Tests
             var note = client.GetBeans<Newtonsoft.Json.Linq.JObject>("Notes", new SearchOptions { query = lead.id, fields = "parent_id" }).records.Single();
             Assert.Equal("Leads", (string)note["parent_type"]);
             Assert.StartsWith("Chat with Ana Maria Lopez on ", (string)note["summary"]);
-            Assert.Equal("Ana Maria Lopez : Hello" + agent + " : Yes\nuntil 6Ana Maria Lopez : Thanks\n", (string)note["description"]);
+            Assert.Equal("Ana Maria Lopez : Hello\n" + agent + " : Yes\nuntil 6\nAna Maria Lopez : Thanks\n", (string)note["description"]);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 <%@ WebHandler Language="C#" Class="Probe" %>
-// Test page: signs a user in or out through AuthenticationManager and reports, separated by |,
+// Test page: signs a user in or out through AuthenticationManager (do=stale: with a ticket that
+// expired an hour ago) and reports, separated by |,
 // the identity and UI culture the request runs as, the identity through a WebSync context, the
 // request's content type and, for do=listener, the identity an HttpListener request gets from
 // the same cookie.
@@ -20,6 +21,7 @@ public class Probe : IHttpHandler
         var action = context.Request.QueryString["do"];
         var culture = Thread.CurrentThread.CurrentUICulture.Name;
         if (action == "login") AuthenticationManager.SetAuthTicket(UserManager.GetUser(int.Parse(context.Request.QueryString["user"])), context);
+        if (action == "stale") context.Response.SetCookie(new HttpCookie(FormsAuthentication.FormsCookieName, FormsAuthentication.Encrypt(new FormsAuthenticationTicket(1, "stale", System.DateTime.UtcNow.AddHours(-2), System.DateTime.UtcNow.AddHours(-1), true, Newtonsoft.Json.JsonConvert.SerializeObject(AuthenticationManager.GetMWIdentity(UserManager.GetUser(int.Parse(context.Request.QueryString["user"])), true))))));
         if (action == "logout") AuthenticationManager.RemoveAuthTicket(new HttpContextWrapper(context));
         if (action == "type") context.Items["hack-content-type"] = "application/x-probe";
         var identity = AuthenticationManager.GetCurrentIdentity(context);

@@ -101,6 +101,11 @@ namespace Lorviren.Server.Network
             {
                 throw ex;
             }
+            finally
+            {
+                message.Dispose();
+                client.Dispose();
+            }
         }
 
         /// <summary>
