@@ -123,7 +123,7 @@ namespace RalreRa.Server.Managers
                             // DeviceSubscriptionChanged and DeviceSubscriptionExpired read
                             // ToUserId back from that JSON, so the property name must stay the
                             // same.
-                            GcnInviteNotice notification = new GcnInviteNotice(){
+                            GcmInviteNotice notification = new GcmInviteNotice(){
                                 CreatedOn = DateTime.UtcNow,
                                 ToUserId = to.Id.ToString(),
                                 ToUserName = to.DisplayName,
@@ -207,9 +207,9 @@ namespace RalreRa.Server.Managers
                             userNotification.From = from;
 
                             // This type also has a string ToUserId, so the event handlers, which
-                            // parse every GCM payload as GcnInviteNotice, can still recover the
+                            // parse every GCM payload as GcmInviteNotice, can still recover the
                             // user id from chat notifications.
-                            GcnUserNotification notification = new GcnUserNotification(){
+                            GcmUserNotification notification = new GcmUserNotification(){
                                 CreatedOn = DateTime.UtcNow,
                                 ToUserId = to.Id.ToString(),
                                 ToUserName = to.DisplayName,
@@ -267,7 +267,7 @@ namespace RalreRa.Server.Managers
             if(gcm != null){
                 // If ToUserId is missing, Convert.ToInt32(null) returns 0 and the update targets
                 // user id 0; a value that is not numeric throws.
-                GcnInviteNotice gcmMessage = JsonConvert.DeserializeObject<GcnInviteNotice>(gcm.JsonData);
+                GcmInviteNotice gcmMessage = JsonConvert.DeserializeObject<GcmInviteNotice>(gcm.JsonData);
                 int userId = Convert.ToInt32(gcmMessage.ToUserId);
                 UserManager.UpdateUserDevice(userId, oldSubscriptionId, newSubscriptionId);
             }else{
@@ -289,7 +289,7 @@ namespace RalreRa.Server.Managers
             }
 
             if(gcm != null){
-                GcnInviteNotice gcmMessage = JsonConvert.DeserializeObject<GcnInviteNotice>(gcm.JsonData);
+                GcmInviteNotice gcmMessage = JsonConvert.DeserializeObject<GcmInviteNotice>(gcm.JsonData);
                 int userId = Convert.ToInt32(gcmMessage.ToUserId);
                 // The network is inferred from the token because the expired token alone is known
                 // here, not the stored Device row.
@@ -332,7 +332,7 @@ namespace RalreRa.Server.Managers
     }
 
     // Notification Classes
-    internal class GcnInviteNotice {
+    internal class GcmInviteNotice {
         /// <summary>
         /// CreatedOn is always set from DateTime.UtcNow by the senders.
         /// </summary>
@@ -355,7 +355,7 @@ namespace RalreRa.Server.Managers
     /// The Android payload for chat messages; ids are strings because the sender converts them with
     /// ToString().
     /// </summary>
-    internal class GcnUserNotification {
+    internal class GcmUserNotification {
         [ReadOnly(true)]
         [DateTimeKind(DateTimeKind.Utc)]
         public DateTime? CreatedOn {get; set;}

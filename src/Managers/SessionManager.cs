@@ -38,11 +38,11 @@ namespace RalreRa.Server.Managers
 
         public static List<Session> GetCurrentActiveSessions(int userId)
         {
-            var start = Session.ScheduledSessionActivitionTime();
+            var start = Session.ScheduledSessionActivationTime();
             using (LorvirenDb db = new LorvirenDb())
             {
                 // A session counts as active when it is not deleted and either has no StartTime or
-                // starts before the activation time from ScheduledSessionActivitionTime.
+                // starts before the activation time from ScheduledSessionActivationTime.
                 var allSessions = (from session in db.Sessions where (!session.IsDeleted && (session.StartTime == null || session.StartTime < start)) select session.Id);
                 IQueryable<Session> sessions =
                     from session in db.Sessions.Include(s => s.User)

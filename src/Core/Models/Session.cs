@@ -24,13 +24,13 @@ namespace RalreRa.Core.Models
         [NotMapped]
         public bool IsActive
         {
-            get { return !StartTime.HasValue || StartTime.Value < ScheduledSessionActivitionTime(); }
+            get { return !StartTime.HasValue || StartTime.Value < ScheduledSessionActivationTime(); }
         }
 
         /// <summary>
         /// Scheduled sessions open five minutes before their StartTime, which is local time.
         /// </summary>
-        public static DateTime ScheduledSessionActivitionTime()
+        public static DateTime ScheduledSessionActivationTime()
         {
             return DateTime.Now.AddMinutes(5);
         }
