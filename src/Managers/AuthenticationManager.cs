@@ -20,7 +20,7 @@ namespace RalreRa.Server.Managers
     /// </summary>
     public class AuthenticationManager
     {
-        public static Core.Web.MWIdentity GetMWIdentity(User user, bool authenticated)
+        public static MWIdentity GetMWIdentity(User user, bool authenticated)
         {
 
             // Id 0 is what the guest identities built in this class carry, so a real user with Id
@@ -52,7 +52,7 @@ namespace RalreRa.Server.Managers
         /// </summary>
         /// <param name="userPrincipal">valid user principal</param>
         /// <param name="context">http context - can be null </param>
-        public static void StoreUserPrincipal(System.Security.Principal.GenericPrincipal userPrincipal, HttpContext context)
+        public static void StoreUserPrincipal(GenericPrincipal userPrincipal, HttpContext context)
         {
 
             StoreUserPrincipal(userPrincipal, context == null ? null : new HttpContextWrapper(context));
@@ -63,7 +63,7 @@ namespace RalreRa.Server.Managers
         /// </summary>
         /// <param name="userPrincipal">valid user principal</param>
         /// <param name="context">http context - can be null </param>
-        public static void StoreUserPrincipal(System.Security.Principal.GenericPrincipal userPrincipal, HttpContextBase context)
+        public static void StoreUserPrincipal(GenericPrincipal userPrincipal, HttpContextBase context)
         {
 
             // An unauthenticated principal is never written to the context, so the context keeps
@@ -82,7 +82,7 @@ namespace RalreRa.Server.Managers
         /// <summary>
         /// For HttpListener requests only the thread principal is set.
         /// </summary>
-        public static void StoreUserPrincipal(System.Security.Principal.GenericPrincipal userPrincipal, System.Net.HttpListenerContext context)
+        public static void StoreUserPrincipal(GenericPrincipal userPrincipal, System.Net.HttpListenerContext context)
         {
             Thread.CurrentPrincipal = userPrincipal;
         }
@@ -91,7 +91,7 @@ namespace RalreRa.Server.Managers
         /// Retrieves the current authenticated identity from the current request context
         /// </summary>
         /// <returns>Valid user identity or Guest</returns>
-        public static Core.Web.MWIdentity GetCurrentIdentity(WebSyncContext context) 
+        public static MWIdentity GetCurrentIdentity(WebSyncContext context) 
         {
             // WebSync calls are resolved through the HTTP context they came from. Without one, a
             // guest with ids 0 is returned and nothing is stored.
@@ -101,27 +101,25 @@ namespace RalreRa.Server.Managers
             }
             else
             {
-                Core.Web.MWIdentity MWi = new Core.Web.MWIdentity()
+                return new MWIdentity()
                 {
                     UserID = 0,
                     CompanyID = 0,
                     IsAuthenticated = false
                 };
-
-                return MWi;
             }
         }
 
-        public static Core.Web.MWIdentity GetCurrentIdentity(HttpContext httpContext)
+        public static MWIdentity GetCurrentIdentity(HttpContext httpContext)
         {
 
             return GetCurrentIdentity(httpContext == null ? null : new HttpContextWrapper(httpContext));
         }
 
-        public static Core.Web.MWIdentity GetCurrentIdentity(HttpContextBase httpContextBase)
+        public static MWIdentity GetCurrentIdentity(HttpContextBase httpContextBase)
         {
 
-            System.Security.Principal.IIdentity identity = null;
+            IIdentity identity = null;
             //It's a web page
             if (httpContextBase != null)
             {
@@ -129,7 +127,7 @@ namespace RalreRa.Server.Managers
                 // MWIdentity, so the cookie fallback further down does not run for this call.
                 if (httpContextBase.User == null)
                 {
-                    httpContextBase.User = new GenericPrincipal(new Core.Web.MWIdentity()
+                    httpContextBase.User = new GenericPrincipal(new MWIdentity()
                     {
                         UserID = 0,
                         IsAuthenticated = false
@@ -174,7 +172,7 @@ namespace RalreRa.Server.Managers
             }
 
             // Never null, since the branch above always leaves an MWIdentity.
-            return identity as Core.Web.MWIdentity;
+            return identity as MWIdentity;
         }
 
         /// <summary>
@@ -185,11 +183,11 @@ namespace RalreRa.Server.Managers
 
             // An empty value with an expiry in the past makes the browser delete the cookie. The
             // domain has to match the one used at login, or a different cookie is targeted.
-            HttpCookie Cookie = new HttpCookie(FormsAuthentication.FormsCookieName, "");
-            Cookie.Domain = FormsAuthentication.CookieDomain;
-            Cookie.Expires = DateTime.UtcNow.AddMinutes(-1);
+            HttpCookie cookie = new HttpCookie(FormsAuthentication.FormsCookieName, "");
+            cookie.Domain = FormsAuthentication.CookieDomain;
+            cookie.Expires = DateTime.UtcNow.AddMinutes(-1);
 
-            context.Response.Cookies.Add(Cookie);
+            context.Response.Cookies.Add(cookie);
 
             // The incoming cookie was already processed for this request, so the current principal
             // is reset to a guest here.
@@ -201,9 +199,9 @@ namespace RalreRa.Server.Managers
         /// </summary>
         /// <param name="user">Authenticated user</param>
         /// <param name="context">Valid HttpContext</param>
-        public static void SetAuthTicket(Core.Models.User user, HttpContextBase context)
+        public static void SetAuthTicket(User user, HttpContextBase context)
         {
-            Core.Web.MWIdentity identity = GetMWIdentity(user, true);
+            MWIdentity identity = GetMWIdentity(user, true);
             // Version 1, persistent, expiring after the configured forms timeout. The whole
             // identity travels in UserData, so it can be rebuilt without a database lookup.
             FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, user.Username, DateTime.UtcNow,
@@ -227,7 +225,7 @@ namespace RalreRa.Server.Managers
 
         }
 
-        public static void SetAuthTicket(Core.Models.User user, HttpContext context)
+        public static void SetAuthTicket(User user, HttpContext context)
         {
 
             SetAuthTicket(user, new HttpContextWrapper(context));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
@@ -7,6 +8,7 @@ using PushSharp;
 using PushSharp.Android;
 using PushSharp.Apple;
 using PushSharp.Core;
+using RalreRa.Core.i18n;
 using RalreRa.Core.Models;
 using RalreRa.Core.Attributes;
 using System.Text.RegularExpressions;
@@ -28,7 +30,6 @@ namespace RalreRa.Server.Managers
         public const string NETWORKGOOGLE = "GCM";
         public const string NETWORKNONE = "NONE";
 
-        // PushSharp
         private PushBroker push;
         private static readonly NotificationManager instance = new NotificationManager();
         private readonly ILog Log = LogManager.GetLogger(typeof(NotificationManager));
@@ -98,7 +99,7 @@ namespace RalreRa.Server.Managers
                             // Devices saved without a network fall back to token-shape detection,
                             // so a token that does not match the Apple pattern is always sent
                             // through GCM.
-                            network = NotificationManager.IsAPNToken(device.NotificationToken) ? NETWORKAPPLE : NETWORKGOOGLE;
+                            network = IsAPNToken(device.NotificationToken) ? NETWORKAPPLE : NETWORKGOOGLE;
                         }
 
                         if(network == NETWORKAPPLE){
@@ -169,7 +170,7 @@ namespace RalreRa.Server.Managers
                     }
                     // The message is translated once, before the device loop, and is used only as
                     // the Apple alert; Android gets the raw fields instead.
-                    string message = RalreRa.Core.i18n.i18n.TranslatedString(messageKey, new System.Collections.Generic.Dictionary<string, string> {{"FromName", from.DisplayName}, {"Detail", userNotification.NotificationDetail()}});
+                    string message = i18n.TranslatedString(messageKey, new Dictionary<string, string> {{"FromName", from.DisplayName}, {"Detail", userNotification.NotificationDetail()}});
 
                     foreach (Device device in UserManager.GetUserDevices(to)){
                         if (device.IsDeleted)
@@ -180,7 +181,7 @@ namespace RalreRa.Server.Managers
                         network = device.NotificationNetwork;
 
                         if(String.IsNullOrWhiteSpace(network)){
-                            network = NotificationManager.IsAPNToken(device.NotificationToken) ? NETWORKAPPLE : NETWORKGOOGLE;
+                            network = IsAPNToken(device.NotificationToken) ? NETWORKAPPLE : NETWORKGOOGLE;
                         }
 
                         if(network == NETWORKAPPLE){
@@ -221,10 +222,9 @@ namespace RalreRa.Server.Managers
                                 Detail = userNotification.NotificationDetail(),
                                 DetailId = userNotification.NotificationDetailId().ToString(),
                                 Type = userNotification.NotificationType };
-                            string jsonData = JsonConvert.SerializeObject(notification);
                             push.QueueNotification(new GcmNotification()
                                                    .ForDeviceRegistrationId(device.NotificationToken)
-                                                   .WithJson(jsonData)
+                                                   .WithJson(JsonConvert.SerializeObject(notification))
                                                    );
                             Log.Debug("Queued for GCM");
                         }
@@ -331,7 +331,6 @@ namespace RalreRa.Server.Managers
 
     }
 
-    // Notification Classes
     internal class GcmInviteNotice {
         /// <summary>
         /// CreatedOn is always set from DateTime.UtcNow by the senders.

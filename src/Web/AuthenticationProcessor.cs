@@ -45,7 +45,7 @@ namespace RalreRa.Server.Web
         private void app_setLanguage(object sender, EventArgs e)
         {
             // Guests arrive here with UserID 0.
-            System.Threading.Thread.CurrentThread.CurrentUICulture = Managers.UserManager.GetUserCulture(Managers.AuthenticationManager.GetCurrentIdentity(HttpContext.Current).UserID).CultureInfo;
+            System.Threading.Thread.CurrentThread.CurrentUICulture = UserManager.GetUserCulture(AuthenticationManager.GetCurrentIdentity(HttpContext.Current).UserID).CultureInfo;
         }
     }
 }
