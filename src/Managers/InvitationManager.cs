@@ -5,7 +5,6 @@ using RalreRa.Core.i18n;
 using RalreRa.Core.Models;
 using RalreRa.Core.Models.Binding;
 using RalreRa.Server.Db;
-using RalreRa.Server.Managers;
 using Lorviren.Server.Network;
 using System;
 using System.Collections.Generic;
@@ -62,7 +61,7 @@ namespace RalreRa.Server.Managers
             var db = new LorvirenDb();
             try
             {
-                if (!Lorviren.Server.Network.Email.IsValidEmail(invitedUserEmail))
+                if (!Email.IsValidEmail(invitedUserEmail))
                     throw new InvalidOperationException(i18n.TranslatedString("ralrera_exception_invalid_email"));
 
                 var invitingUser = db.Users.Find(currentUserId);
@@ -83,10 +82,10 @@ namespace RalreRa.Server.Managers
                         SendClaimAccountEmail = false
                     });
                 }
-                var i = new Invitation();
-                i.UserId = invitedUser.Id;
-                i.SessionId = session.Id;
-                db.Invitations.Add(i);
+                var invitation = new Invitation();
+                invitation.UserId = invitedUser.Id;
+                invitation.SessionId = session.Id;
+                db.Invitations.Add(invitation);
                 db.SaveChanges();
 
                 // The contact is looked up by the inviter's id, and creation is skipped when one
@@ -123,7 +122,7 @@ namespace RalreRa.Server.Managers
                 {
                     SendInviteForFutureSession(session, invitedUser, invitingUser);
                 }
-                return i;
+                return invitation;
             }
             finally
             {
@@ -211,7 +210,6 @@ namespace RalreRa.Server.Managers
             }
             var calendar = CreateCalendarEvent(session, invitedUser, invitingUser);
             var subs = CreateSubs(session, invitedUser, invitingUser);
-            var config = ConfigManager.Instance;
 
             var bodyKey = invitedUser.Temporary ? ScheduledEMailBodyTempUser : ScheduledEMailBodyExistingUser;
             var subjectKey = invitedUser.Temporary ? ScheduledEMailSubjectTempUser : ScheduledEMailSubjectExistingUser;
@@ -219,7 +217,7 @@ namespace RalreRa.Server.Managers
             var body = i18n.TranslatedString(bodyKey, subs.ToDictionary(s => s.Key, s => HttpUtility.HtmlEncode(s.Value)));
             var subject = i18n.TranslatedString(subjectKey, subs);
 
-            var email = new Lorviren.Server.Network.Email(subject, body)
+            var email = new Email(subject, body)
             {
                 Calendar = calendar
             };
@@ -230,7 +228,6 @@ namespace RalreRa.Server.Managers
 
         private static iCalendar CreateCalendarEvent(Session session, User invitedUser, User invitingUser)
         {
-            var config = ConfigManager.Instance;
             var subs = CreateSubs(session, invitedUser, invitingUser);
             //Create the calendar and add an event to it
             iCalendar iCal = new iCalendar();
@@ -279,7 +276,7 @@ namespace RalreRa.Server.Managers
                 var body = i18n.TranslatedString(bodyKey, subs.ToDictionary(s => s.Key, s => HttpUtility.HtmlEncode(s.Value)));
                 var subject = i18n.TranslatedString(subjectKey, subs);
 
-                var email = new Lorviren.Server.Network.Email(subject, body);
+                var email = new Email(subject, body);
                 email.Send(invitedUser.Username);
                 // Temporary users get no push notification, only the e-mail with its code link.
                 if (!invitedUser.Temporary)

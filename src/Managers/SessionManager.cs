@@ -93,7 +93,7 @@ namespace RalreRa.Server.Managers
                 // already has its owner set.
                 db.Sessions.Add(session);
                 //Make sure the user has been loaded
-                db.Entry<Session>(session).Reference(s => s.User).Load();
+                db.Entry(session).Reference(s => s.User).Load();
                 db.SaveChanges();
                 return session;
             }
@@ -187,16 +187,14 @@ namespace RalreRa.Server.Managers
                 {
                     while (iterations < 100)
                     {
+                        // Codes are 5 digits long. Only non-deleted sessions are compared, so
+                        // the code of a deleted session can be handed out again.
+                        random = StringHelpers.RandomNumberString(5);
+                        var sessionWithSameCode = db.Sessions.Where(s => s.SessionCode == random && s.IsDeleted == false).FirstOrDefault();
+                        // No SessionId with the same Code in the DB found, return it
+                        if (sessionWithSameCode == null)
                         {
-                            // Codes are 5 digits long. Only non-deleted sessions are compared, so
-                            // the code of a deleted session can be handed out again.
-                            random = StringHelpers.RandomNumberString(5);
-                            var sessionWithSameCode = db.Sessions.Where(s => s.SessionCode == random && s.IsDeleted == false).FirstOrDefault();
-                            // No SessionId with the same Code in the DB found, return it
-                            if (sessionWithSameCode == null)
-                            {
-                                break;
-                            }
+                            break;
                         }
                         iterations++;
                     }
@@ -238,8 +236,8 @@ namespace RalreRa.Server.Managers
         {
             using (LorvirenDb db = new LorvirenDb())
             {
-                IQueryable<SessionMessage> sessions = db.SessionMessages.Include("User").Where(m => m.SessionId == sessionId);
-                var allMessages = sessions.OrderBy(m => m.CreatedOn).ToList();
+                IQueryable<SessionMessage> messages = db.SessionMessages.Include("User").Where(m => m.SessionId == sessionId);
+                var allMessages = messages.OrderBy(m => m.CreatedOn).ToList();
                 return allMessages;
             }
         }
