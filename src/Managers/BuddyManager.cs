@@ -19,21 +19,21 @@ namespace RalreRa.Server.Managers
 		{
 			using(var context = new LorvirenDb()) 
 			{ 	
-				List<User> users;
-				List<User> users2;
+				List<User> colleagues;
+				List<User> personalContacts;
 				var user = context.Users.Find(targetUserId);
 				// Find returns null for an unknown id, and the CompanyId comparison then throws
 				// rather than returning an empty list.
-				users = context.Users.Include(u => u.Roles)
+				colleagues = context.Users.Include(u => u.Roles)
 				                     .Include(u => u.Department)
 				                     .Include(u => u.Devices.Select(d => d.Location))
 				                     .Where(u => !u.IsDeleted && u.Id != targetUserId && u.CompanyId == user.CompanyId).ToList();
-				users2 = UserManager.GetUsersThatArePersonalContacts(targetUserId);
+				personalContacts = UserManager.GetUsersThatArePersonalContacts(targetUserId);
 				// Colleagues and personal contacts can overlap, so duplicates are dropped by
 				// username, keeping the first seen (the colleague copy with roles, department and
 				// devices loaded); the caller is filtered out again since contacts may include
 				// them.
-				return users.Concat(users2).DistinctBy(usernameSelector).Where(u => u.Id != targetUserId).ToList();
+				return colleagues.Concat(personalContacts).DistinctBy(usernameSelector).Where(u => u.Id != targetUserId).ToList();
 			}
 		}
 

@@ -68,11 +68,11 @@ namespace RalreRa.Server.Managers
         {
             var client = new SugarClient(Url, Username, Password);
             var chat = ChatManager.GetChatRequest(note.ChatId);
-            var note1 = GetNotes(chat);
+            var notes = GetNotes(chat);
             var summary = GetSummary(chat);
             // The note is attached to the contact whose id is RecordId and is also named after
             // that id.
-            var result = client.Create("Notes", new { name = note.RecordId, parent_type = "Contacts", parent_id = note.RecordId, summary, description = note1 });
+            client.Create("Notes", new { name = note.RecordId, parent_type = "Contacts", parent_id = note.RecordId, summary, description = notes });
 
             return note;
         }
@@ -81,9 +81,9 @@ namespace RalreRa.Server.Managers
         {
             var client = new SugarClient(Url, Username, Password);
             var chat = ChatManager.GetChatRequest(note.ChatId);
-            var note1 = GetNotes(chat);
+            var notes = GetNotes(chat);
             var summary = GetSummary(chat);
-            var result = client.Create("Notes", new { name = note.RecordId, parent_type = "Leads", parent_id = note.RecordId, summary, description = note1 });
+            client.Create("Notes", new { name = note.RecordId, parent_type = "Leads", parent_id = note.RecordId, summary, description = notes });
 
             return note;
         }
