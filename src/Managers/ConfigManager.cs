@@ -27,7 +27,6 @@ namespace RalreRa.Server.Managers
 			int intValue;
 
 			// Port
-			intValue = 80;
 			// A missing or non-numeric port falls back to 80.
 			if (!int.TryParse(ConfigurationManager.AppSettings["port"], out intValue))
 				intValue = 80;
@@ -46,14 +45,10 @@ namespace RalreRa.Server.Managers
 			DoseSpotServer = ConfigurationManager.AppSettings["dosespot.server"];
 			DoseSpotKey = ConfigurationManager.AppSettings["dosespot.key"];
 
-			// intValue
-			intValue = 0;
 			// A missing or bad value leaves 0, since TryParse writes 0 on failure.
 			int.TryParse(ConfigurationManager.AppSettings["dosespot.clinicid"], out intValue);
 			DoseSpotClinicID = intValue;
 
-			// intValue
-			intValue = 0;
 			int.TryParse(ConfigurationManager.AppSettings["dosespot.userid"], out intValue);
 			DoseSpotUserID = intValue;
 

@@ -1,3 +1,4 @@
+using RalreRa.Core.Cryptography;
 using RalreRa.Core.Models;
 using RalreRa.Server.Db;
 using System;
@@ -12,12 +13,11 @@ namespace RalreRa.Server.Managers
     {
         public static List<InternalChatFile> GetInternalChatFiles(int chatId)
         {
-            List<InternalChatFile> list;
             using (LorvirenDb lorvirenDb = new LorvirenDb())
             {
                 // Only the 25 newest non-deleted files, newest first. User and InternalChat are
                 // included because the context is disposed before the list is used.
-                list = lorvirenDb.InternalChatFiles
+                return lorvirenDb.InternalChatFiles
                     .Include(icm => icm.User)
                     .Include(icm => icm.InternalChat)
                     .Where(file => file.InternalChat.Id == chatId && file.IsDeleted == false)
@@ -25,7 +25,6 @@ namespace RalreRa.Server.Managers
                     .Take(25)
                     .ToList();
             }
-            return list;
         }
 
         public static InternalChatFile LogInternalChatFile(int currentUserId, InternalChatFile internalChatFile)
@@ -37,10 +36,7 @@ namespace RalreRa.Server.Managers
                 lorvirenDb.SaveChanges();
                 // Loads the uploader after saving so the returned object carries its User without
                 // a second call.
-                internalChatFile.User = lorvirenDb.Users.Find(new object[1]
-                {
-                    internalChatFile.UserId
-                });
+                internalChatFile.User = lorvirenDb.Users.Find(internalChatFile.UserId);
                 return internalChatFile;
             }
         }
@@ -69,14 +65,14 @@ namespace RalreRa.Server.Managers
 
         public static string GenerateToken(int fileId, DateTime timestamp)
         {
-            return RalreRa.Core.Cryptography.AES.GenerateIDToken(fileId, timestamp);
+            return AES.GenerateIDToken(fileId, timestamp);
         }
 
         public static InternalChatFile ParseFileToken(string token)
         {
             // Throws if the decrypted token text is not an integer. A missing record or a file
             // gone from disk yields null, as in GetInternalChatFile.
-            return InternalChatFileManager.GetInternalChatFile(int.Parse(RalreRa.Core.Cryptography.AES.ParseIDToken(token)));
+            return GetInternalChatFile(int.Parse(AES.ParseIDToken(token)));
         }
 
         public static void DeleteInternalChatFile(int fileId)
