@@ -118,7 +118,7 @@ namespace RalreRa.Server.Managers
 
         public static List<EnumRecord> GetRegisteredEnumRecords()
         {
-            var data = new List<EnumRecord>();
+            List<EnumRecord> data;
 
             lock (EnumRecordsLock)
             {

@@ -22,8 +22,7 @@ namespace RalreRa.Server.Managers {
             // match; for example, ann is looked up as "ann" including the quotes.
             string usernameJson = JsonConvert.SerializeObject(username); // need the JSON encoded username for the record
             ClientReference[] clients = WebSyncServer.GetBoundClients(new FM.WebSync.Record("username", usernameJson));
-            Presence presence = GetPresence(clients);
-            return presence;
+            return GetPresence(clients);
         }
         /// <summary>
         /// A null or empty client list means Offline. Otherwise, if any client subscribes to any

@@ -75,8 +75,6 @@ namespace Lorviren.Server.Network
 
             if (Calendar != null)
             {
-                
-
                 iCalendarSerializer serializer = new iCalendarSerializer();
                 string serializedCalendar = serializer.SerializeToString(Calendar);
 
